@@ -1,0 +1,9 @@
+using System.CodeDom.Compiler;
+
+namespace Windows.Wdk.Graphics.Direct3D;
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.333+1404ffd3a1.RR")]
+internal struct D3DKMT_QUERYSTATISTICS_COMMITMENT_DATA
+{
+    internal ulong TotalBytesEvictedFromProcess;
+    internal __ulong_5 BytesBySegmentPreference;
+}

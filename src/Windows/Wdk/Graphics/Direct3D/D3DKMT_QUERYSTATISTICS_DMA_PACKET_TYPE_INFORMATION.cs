@@ -1,0 +1,11 @@
+using System.CodeDom.Compiler;
+
+namespace Windows.Wdk.Graphics.Direct3D;
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.333+1404ffd3a1.RR")]
+internal struct D3DKMT_QUERYSTATISTICS_DMA_PACKET_TYPE_INFORMATION
+{
+    internal uint PacketSubmited;
+    internal uint PacketCompleted;
+    internal uint PacketPreempted;
+    internal uint PacketFaulted;
+}

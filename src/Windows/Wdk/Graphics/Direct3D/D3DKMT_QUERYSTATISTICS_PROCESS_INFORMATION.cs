@@ -1,0 +1,11 @@
+using System.CodeDom.Compiler;
+
+namespace Windows.Wdk.Graphics.Direct3D;
+[GeneratedCode("Microsoft.Windows.CsWin32", "0.3.333+1404ffd3a1.RR")]
+internal struct D3DKMT_QUERYSTATISTICS_PROCESS_INFORMATION
+{
+    internal uint NodeCount;
+    internal uint VidPnSourceCount;
+    internal D3DKMT_QUERYSTATISTICS_SYSTEM_MEMORY SystemMemory;
+    internal __ulong_7 Reserved;
+}
