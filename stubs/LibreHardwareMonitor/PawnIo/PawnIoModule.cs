@@ -6,8 +6,8 @@
 // <space> is a word that names the register space a module reads (msr, smn, misc, smu,
 // thermtrip, tsc, nvidia, ...); <address> and <value> are hexadecimal with a 0x prefix or
 // decimal. A register missing from the file reads as a failure (false, or an exception where the
-// call returns the value itself). Without the variable, or when the file can't be read, a
-// module's constructor throws, as on a machine without the driver.
+// call returns the value itself). The file is read again on every read. Without the variable, or
+// when the file doesn't exist, a module's constructor throws, as on a machine without the driver.
 
 using System.Globalization;
 
@@ -17,7 +17,7 @@ public abstract class PawnIoModule
 {
     public const string RegistersVariable = "PAWNIO_STANDIN_REGISTERS";
 
-    private readonly Dictionary<(string Space, ulong Address), ulong> _registers = new();
+    private readonly string _path;
 
     protected PawnIoModule()
     {
@@ -28,23 +28,29 @@ public abstract class PawnIoModule
             throw new InvalidOperationException("PawnIO driver is not available.");
         }
 
-        foreach (string rawLine in File.ReadAllLines(path))
-        {
-            string line = rawLine.Split('#')[0].Trim();
-            string[] parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-
-            if (parts.Length != 3)
-            {
-                continue;
-            }
-
-            _registers[(parts[0].ToLowerInvariant(), ParseNumber(parts[1]))] = ParseNumber(parts[2]);
-        }
+        _path = path;
     }
 
+    /// <summary>
+    /// The file is read again on every call, so a test can change a register between two reads.
+    /// </summary>
     protected bool TryRead(string space, ulong address, out ulong value)
     {
-        return _registers.TryGetValue((space, address), out value);
+        foreach (string rawLine in File.ReadAllLines(_path))
+        {
+            string[] parts = rawLine.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+
+            if (parts.Length == 3 &&
+                parts[0].Equals(space, StringComparison.OrdinalIgnoreCase) &&
+                ParseNumber(parts[1]) == address)
+            {
+                value = ParseNumber(parts[2]);
+                return true;
+            }
+        }
+
+        value = 0;
+        return false;
     }
 
     protected ulong Read(string space, ulong address)
@@ -59,7 +65,6 @@ public abstract class PawnIoModule
 
     public void Close()
     {
-        _registers.Clear();
     }
 
     private static ulong ParseNumber(string text)

@@ -1,0 +1,7 @@
+namespace DRAVALIX.Models;
+
+public enum CloseBehavior
+{
+    ExitApplication,
+    MinimizeToTray
+}
