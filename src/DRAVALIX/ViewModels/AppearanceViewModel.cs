@@ -324,6 +324,17 @@ public sealed class AppearanceViewModel : INotifyPropertyChanged
     {
       BackgroundBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(5, 6, 7));
     }
+    // A missing or unparsable border colour falls back to the theme's border brush, as Reset does.
+    try
+    {
+      BorderBrush = string.IsNullOrWhiteSpace(settings.BorderColor)
+          ? GetThemeBrush("BorderBrush")
+          : (Brush)new BrushConverter().ConvertFromString(settings.BorderColor)!;
+    }
+    catch
+    {
+      BorderBrush = GetThemeBrush("BorderBrush");
+    }
   }
 
   public void SaveToSettings(OverlaySettings settings)

@@ -65,6 +65,8 @@ public sealed class SensorsViewModel
   }
   public AppearanceViewModel Appearance => _appearanceViewModel;
 
+  public ObservableCollection<string> AvailableFonts => _sensorRegistry.AvailableFonts;
+
   public ObservableCollection<SensorDefinition> Sensors { get; } = [];
 
   public ICommand MoveUpCommand { get; }

@@ -85,6 +85,24 @@ internal sealed class IntelLegacySensorEngine : IDisposable
                 snapshot.PackageTemperatureC = tjMax - ((packageStatus >> 16) & 0x7F);
             }
 
+            // Package power is the energy counted between two samples over the time between them;
+            // the 32-bit counter wraps, so the difference is taken unchecked.
+            if (msr.ReadMsr(MsrRaplPowerUnit, out ulong powerUnit) && msr.ReadMsr(MsrPkgEnergyStatus, out ulong energyStatus))
+            {
+                uint energy = (uint)energyStatus;
+                long now = Stopwatch.GetTimestamp();
+
+                if (_lastEnergy is uint lastEnergy)
+                {
+                    double seconds = Stopwatch.GetElapsedTime(_lastEnergyTimestamp, now).TotalSeconds;
+                    double joulesPerCount = 1.0 / (1L << (int)((powerUnit >> 8) & 0x1F));
+                    snapshot.PackagePowerW = unchecked(energy - lastEnergy) * joulesPerCount / seconds;
+                }
+
+                _lastEnergy = energy;
+                _lastEnergyTimestamp = now;
+            }
+
             for (int processor = 0; processor < _processorCount; processor++)
             {
                 ThreadAffinityHelper.TryRunOnLogicalProcessor(processor, () =>
@@ -102,24 +120,6 @@ internal sealed class IntelLegacySensorEngine : IDisposable
                         snapshot.MaxCoreClockMHz = Math.Max(snapshot.MaxCoreClockMHz ?? clock, clock);
                     }
                 });
-            }
-
-            // Package power is the energy counted between two samples over the time between them;
-            // the 32-bit counter wraps, so the difference is taken unchecked.
-            if (msr.ReadMsr(MsrRaplPowerUnit, out ulong powerUnit) && msr.ReadMsr(MsrPkgEnergyStatus, out ulong energyStatus))
-            {
-                uint energy = (uint)energyStatus;
-                long now = Stopwatch.GetTimestamp();
-
-                if (_lastEnergy is uint lastEnergy)
-                {
-                    double seconds = Stopwatch.GetElapsedTime(_lastEnergyTimestamp, now).TotalSeconds;
-                    double joulesPerCount = 1.0 / (1L << (int)((powerUnit >> 8) & 0x1F));
-                    snapshot.PackagePowerW = unchecked(energy - lastEnergy) * joulesPerCount / seconds;
-                }
-
-                _lastEnergy = energy;
-                _lastEnergyTimestamp = now;
             }
 
             _latest = snapshot;

@@ -1,0 +1,3 @@
+namespace AmdCpuSensorTest.AmdSensors.LowLevel;
+
+public sealed record PciDeviceInfo(uint Bus, uint Device, uint Function);

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DRAVALIX;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,160 @@
+using AmdCpuSensorTest;
+using AmdCpuSensorTest.AmdSensors;
+using AmdCpuSensorTest.AmdSensors.LowLevel;
+using AmdCpuSensorTest.AmdSensors.Providers;
+using Xunit;
+using static DRAVALIX.Tests.AmdSensors.StandIns;
+
+namespace DRAVALIX.Tests.AmdSensors;
+
+public class AmdProviderTests
+{
+    [Fact]
+    public void Zen_DecodesPackagePowerTemperaturesAndCoreState()
+    {
+        using var standIns = new StandIns(
+            "msr 0xC0010299 0x1000",     // energy unit field 16: 1/65536 J
+            "msr 0xC001029B 5000",       // package energy, unchanged between the updates
+            "msr 0xC0010293 0x100888",   // FID 0x88, DID 8 (3400 MHz), VID 0x40 (1.15 V)
+            "smn 0x59800 0x4B000000",    // Tctl 600 / 8 = 75 °C
+            "smn 0x59954 0xB68",         // CCD 1: valid bit, 0x368 / 8 - 49 = 60 °C
+            "smn 0x59958 0x368");        // CCD 2: valid bit clear
+        using var zen = new ZenAmdSensorProvider();
+        zen.Initialize(Cpu(0x19, 0x21, "AMD Ryzen 7 2700X"));
+
+        var first = new AmdCpuSensorSnapshot();
+        zen.Update(first);
+        Thread.Sleep(20);
+        var second = new AmdCpuSensorSnapshot();
+        zen.Update(second);
+
+        Assert.True(zen.IsAvailable);
+        Assert.Null(first.PackagePowerW);
+        Assert.Equal(0f, second.PackagePowerW);
+        // The 2700X reads 10 °C high, so Tdie and the package temperature are 65 °C.
+        Assert.Equal((75f, 65f, 65f), (second.TctlTemperatureC, second.TdieTemperatureC, second.PackageTemperatureC));
+        Assert.Equal(new float?[] { 60f, null }, second.CcdTemperaturesC);
+        Assert.Equal((60f, 60f), (second.CcdAverageTemperatureC, second.CcdMaxTemperatureC));
+        Assert.Equal(CanPin ? 3400f : null, first.CoreClocksMHz.Single());
+        Assert.Equal(CanPin ? 1.15f : null, Round(first.CoreVidsV.Single()));
+    }
+
+    [Theory]
+    // Family 15h model 30h: SVI2 VIDs; F3xA4 with both range bits set reads 49 °C lower.
+    [InlineData(0x15, 0x30, "misc 0xA4 0x4B030000", 26f, 0x50008000u, 1.15f, 1.05f)]
+    // Family 15h model 60h takes the temperature from the SMU instead.
+    [InlineData(0x15, 0x60, "smu 0xD8200CA4 0x4B030000", 26f, 0x50008000u, 1.15f, 1.05f)]
+    // Family 12h: SVI1 VIDs, no range offset.
+    [InlineData(0x12, 0x01, "misc 0xA4 0x32000000", 50f, 0x50004000u, 1.15f, 1.05f)]
+    // Family 10h reads COFVID through WinRing0, whose library is missing here.
+    [InlineData(0x10, 0x04, "misc 0xA4 0x32000000", 50f, 0x50004000u, null, null)]
+    public void K10_DecodesTemperatureAndCofvid(
+        int family, int model, string temperatureRegister, float temperature, uint cofvid, float? coreV, float? nbV)
+    {
+        using var standIns = new StandIns(temperatureRegister, $"msr 0xC0010071 {cofvid}");
+        using var k10 = new LegacyK10SensorProvider();
+        k10.Initialize(Cpu(family, model));
+        var snapshot = new AmdCpuSensorSnapshot();
+        k10.Update(snapshot);
+
+        Assert.True(k10.IsAvailable);
+        Assert.Equal((temperature, temperature), (snapshot.PackageTemperatureC, snapshot.TctlTemperatureC));
+        Assert.Equal(CanPin ? coreV : null, Round(snapshot.CoreVoltageV));
+        Assert.Equal(CanPin ? nbV : null, Round(snapshot.SocVoltageV));
+    }
+
+    [Theory]
+    [InlineData(typeof(ZenAmdSensorProvider), 0x15, "AMD Family 15h is not supported by Zen provider.")]
+    [InlineData(typeof(RyzenSmuProvider), 0x15, "AMD Family 15h is not supported by Ryzen SMU provider.")]
+    [InlineData(typeof(Family15hPowerProvider), 0x17, "AMD Family 17h does not use this provider.")]
+    [InlineData(typeof(LegacyK10SensorProvider), 0x17, "AMD Family 17h is not supported by K10 provider.")]
+    [InlineData(typeof(LegacyK8SensorProvider), 0x10, "AMD Family 10h is not Family 0Fh.")]
+    [InlineData(typeof(ZenAmdSensorProvider), -1, "Detected processor is not AMD.")]
+    [InlineData(typeof(RyzenSmuProvider), -1, "Detected processor is not AMD.")]
+    [InlineData(typeof(Family15hPowerProvider), -1, "Detected processor is not AMD.")]
+    [InlineData(typeof(LegacyK10SensorProvider), -1, "Detected processor is not AMD.")]
+    [InlineData(typeof(LegacyK8SensorProvider), -1, "Detected processor is not AMD.")]
+    [InlineData(typeof(LibreAmdSensorProvider), -1, "Detected processor is not AMD.")]
+    public void Initialize_RejectsOtherProcessors(Type providerType, int family, string error)
+    {
+        using var standIns = new StandIns();
+        using var provider = (IAmdSensorProvider)Activator.CreateInstance(providerType)!;
+        provider.Initialize(new AmdCpuInfo { IsAmd = family >= 0, Family = family });
+
+        Assert.False(provider.IsAvailable);
+        Assert.Equal(error, Assert.Single(provider.Errors));
+    }
+
+    [Fact]
+    public void RyzenSmu_StaysUnavailableWithoutItsLibrary()
+    {
+        using var smu = new RyzenSmuProvider();
+        smu.Initialize(Cpu(0x19));
+        Assert.Equal("SMU backend is not attached.", Assert.Single(smu.Errors));
+
+        smu.AttachSmuAccess(new RyzenAdjSmuAccess());
+
+        Assert.False(smu.IsAvailable);
+        Assert.StartsWith("SMU backend unavailable: RyzenAdj", Assert.Single(smu.Errors));
+    }
+
+    [Theory]
+    [InlineData("AMD Ryzen 5 5600X", true)]
+    [InlineData("Intel(R) Core(TM) i5-12400", false)]
+    public void Libre_MapsTheAmdCpuSensors(string modelName, bool isAmdName)
+    {
+        using var standIns = new StandIns();
+        standIns.Write("proc/cpuinfo", $"processor\t: 0\nmodel name\t: {modelName}\n");
+        standIns.Write("sys/class/hwmon/hwmon0/name", "k10temp");
+        standIns.Write("sys/class/hwmon/hwmon0/temp1_label", "Tctl");
+        standIns.Write("sys/class/hwmon/hwmon0/temp1_input", "65000");
+        standIns.Write("sys/class/hwmon/hwmon0/temp2_label", "Tdie");
+        standIns.Write("sys/class/hwmon/hwmon0/temp2_input", "55000");
+        standIns.Write("sys/class/hwmon/hwmon0/power1_label", "Package");
+        standIns.Write("sys/class/hwmon/hwmon0/power1_input", "45000000");
+        using var libre = new LibreAmdSensorProvider();
+        libre.Initialize(Cpu(0x19));
+        var snapshot = new AmdCpuSensorSnapshot();
+        libre.Update(snapshot);
+
+        Assert.Equal(isAmdName, libre.IsAvailable);
+        if (!isAmdName)
+        {
+            Assert.Equal("LibreHardwareMonitor did not expose an AMD CPU hardware device.", Assert.Single(libre.Errors));
+            return;
+        }
+
+        // The first temperature that matches fills the package temperature.
+        Assert.Equal((65f, 55f, 65f), (snapshot.TctlTemperatureC, snapshot.TdieTemperatureC, snapshot.PackageTemperatureC));
+        Assert.Equal(45f, snapshot.PackagePowerW);
+        Assert.Contains(libre.Readings, r => r.ToString() == $"{modelName} | Power | Package = 45");
+    }
+
+    [Fact]
+    public void Start_InitializesAndPrintsEveryProvider()
+    {
+        using var standIns = new StandIns();
+        var output = new StringWriter();
+        TextWriter console = Console.Out;
+        Console.SetOut(output);
+        List<IAmdSensorProvider> providers;
+        try
+        {
+            providers = Program.Start(Cpu(0x19, 0x21, "AMD Ryzen 7 5800X"));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        string text = output.ToString();
+        Assert.Equal(6, providers.Select(p => p.Name).Distinct().Count());
+        Assert.Contains("AMD Zen / Family 17h-1Ah: available", text);
+        foreach (IAmdSensorProvider provider in providers)
+        {
+            Assert.Contains($"{provider.Name}: {(provider.IsAvailable ? "available" : "unavailable")}", text);
+            Assert.All(provider.Errors, error => Assert.Contains($"  error: {error}", text));
+            provider.Dispose();
+        }
+    }
+}
