@@ -45,10 +45,10 @@ public static class Program
         List<IAmdSensorProvider> providers = new()
         {
             new ZenAmdSensorProvider(),
-            smuProvider,
             new Family15hPowerProvider(),
             new LegacyK10SensorProvider(),
             new LegacyK8SensorProvider(),
+            smuProvider,
             new LibreAmdSensorProvider()
         };
 

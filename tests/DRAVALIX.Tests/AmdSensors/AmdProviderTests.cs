@@ -12,25 +12,30 @@ public class AmdProviderTests
     [Fact]
     public void Zen_DecodesPackagePowerTemperaturesAndCoreState()
     {
-        using var standIns = new StandIns(
+        string[] registers =
+        [
             "msr 0xC0010299 0x1000",     // energy unit field 16: 1/65536 J
-            "msr 0xC001029B 5000",       // package energy, unchanged between the updates
             "msr 0xC0010293 0x100888",   // FID 0x88, DID 8 (3400 MHz), VID 0x40 (1.15 V)
             "smn 0x59800 0x4B000000",    // Tctl 600 / 8 = 75 °C
             "smn 0x59954 0xB68",         // CCD 1: valid bit, 0x368 / 8 - 49 = 60 °C
-            "smn 0x59958 0x368");        // CCD 2: valid bit clear
+            "smn 0x59958 0x7FF",         // CCD 2: valid bit clear (else it would read -49.1 °C)
+        ];
+        using var standIns = new StandIns([.. registers, "msr 0xC001029B 5000"]);
         using var zen = new ZenAmdSensorProvider();
         zen.Initialize(Cpu(0x19, 0x21, "AMD Ryzen 7 2700X"));
 
         var first = new AmdCpuSensorSnapshot();
         zen.Update(first);
-        Thread.Sleep(20);
+        Thread.Sleep(200);
+        // 10 J more over at least 200 ms: at most 50 W, and at least 5 W unless the updates lie
+        // two seconds apart.
+        standIns.Write("registers.txt", string.Join('\n', [.. registers, $"msr 0xC001029B {5000 + 10 * 65536}"]));
         var second = new AmdCpuSensorSnapshot();
         zen.Update(second);
 
         Assert.True(zen.IsAvailable);
         Assert.Null(first.PackagePowerW);
-        Assert.Equal(0f, second.PackagePowerW);
+        Assert.InRange(second.PackagePowerW!.Value, 5f, 51f);
         // The 2700X reads 10 °C high, so Tdie and the package temperature are 65 °C.
         Assert.Equal((75f, 65f, 65f), (second.TctlTemperatureC, second.TdieTemperatureC, second.PackageTemperatureC));
         Assert.Equal(new float?[] { 60f, null }, second.CcdTemperaturesC);

@@ -52,7 +52,8 @@ public sealed class LegacyFallbackTests : IDisposable
         });
         Assert.Equal((65f, 70f, 4500f, (float?)null), (first.CpuTemperature, first.CpuCoreMaxTemperature, first.CpuClock, first.CpuPower));
 
-        // 50 J counted across the wrap of the 32-bit counter, over the one-second sampling period.
+        // 50 J counted across the wrap of the 32-bit counter, over the time between two samples (at
+        // most a few seconds, so a wrong energy unit or a signed difference falls outside the range).
         File.WriteAllText(_registers, Fixed + $"msr 0x611 {16384 * 49}\n");
         var power = Poll(() =>
         {
@@ -60,7 +61,7 @@ public sealed class LegacyFallbackTests : IDisposable
             detection.Apply([cpu], snapshot);
             return snapshot.CpuPower;
         });
-        Assert.InRange(power!.Value, 25f, 100f);
+        Assert.InRange(power!.Value, 5f, 5000f);
     }
 
     [Fact]

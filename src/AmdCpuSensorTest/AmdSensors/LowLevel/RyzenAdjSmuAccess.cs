@@ -32,7 +32,7 @@ public sealed class RyzenAdjSmuAccess : ISmuAccess
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
         {
-            LastError = $"RyzenAdj library ({Library}) is not available: {ex.Message}";
+            LastError = $"RyzenAdj library ({Library}) could not be loaded ({ex.GetType().Name}).";
         }
     }
 
