@@ -1,3 +1,4 @@
+using System.IO;
 using LibreHardwareMonitor.PawnIo;
 
 namespace DRAVALIX.Hardware;
