@@ -9,6 +9,8 @@ public sealed class PresentMonManager : IDisposable
 
     public bool IsRunning { get; private set; }
 
+    internal PresentMonSession Session => _session;
+
     /// <summary>
     /// A single instance set at construction; its init-only values can't be updated later.
     /// </summary>

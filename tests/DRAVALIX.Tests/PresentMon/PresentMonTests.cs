@@ -39,9 +39,13 @@ public sealed class PresentMonTests : IDisposable
     }
 
     [Fact]
-    public void Session_TracksProcessesOnlyWhileOpen()
+    public void Manager_OpensTheSessionThatTracksProcessesOnlyWhileOpen()
     {
-        using var session = Open(10);
+        File.WriteAllText(_framesFile, "10");
+        SetFrames(_framesFile);
+        using var manager = new PresentMonManager();
+        manager.Start();
+        var session = manager.Session;
         using var query = new PresentMonFrameQuery(session);
         query.Register();
 
@@ -53,8 +57,8 @@ public sealed class PresentMonTests : IDisposable
         session.StopTracking(Pid); // no longer tracked: passes
 
         query.Dispose();
-        session.Dispose();
-        Assert.False(session.IsOpen);
+        manager.Stop();
+        Assert.False(manager.IsRunning || session.IsOpen);
         session.StopTracking(Pid);
         Assert.Throws<InvalidOperationException>(() => session.StartTracking(Pid));
     }
