@@ -1,6 +1,7 @@
 using DRAVALIX.Hardware;
 using LibreHardwareMonitor.Hardware;
 using Xunit;
+using static DRAVALIX.Tests.AmdSensors.StandIns;
 
 namespace DRAVALIX.Tests.App;
 
@@ -50,7 +51,8 @@ public sealed class LegacyFallbackTests : IDisposable
             detection.Apply([cpu], snapshot);
             return snapshot.CpuTemperature is null ? null : snapshot;
         });
-        Assert.Equal((65f, 70f, 4500f, (float?)null), (first.CpuTemperature, first.CpuCoreMaxTemperature, first.CpuClock, first.CpuPower));
+        // Per-core registers are read pinned to each logical processor, which some hosts don't allow.
+        Assert.Equal((65f, CanPin ? 70f : null, CanPin ? 4500f : null, (float?)null), (first.CpuTemperature, first.CpuCoreMaxTemperature, first.CpuClock, first.CpuPower));
 
         // 50 J counted across the wrap of the 32-bit counter, over the time between two samples (at
         // most a few seconds, so a wrong energy unit or a signed difference falls outside the range).
