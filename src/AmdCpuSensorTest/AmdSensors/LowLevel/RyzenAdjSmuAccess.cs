@@ -4,14 +4,21 @@ namespace AmdCpuSensorTest.AmdSensors.LowLevel;
 
 /// <summary>
 /// SMU telemetry through RyzenAdj's native library (libryzenadj). The library is optional: when it
-/// is missing or can't reach the SMU the access is unavailable and LastError says why. Every value
-/// is read from a freshly refreshed PM table; a value the table lacks reads as NaN, i.e. false.
+/// is missing or can't reach the SMU the access is unavailable and LastError says why. The TryGet…
+/// values are read from a PM table refreshed at most once per update; a value the table lacks
+/// reads as NaN, i.e. false.
 /// </summary>
 public sealed class RyzenAdjSmuAccess : ISmuAccess
 {
     private const string Library = "libryzenadj";
 
+    /// <summary>
+    /// One update asks for some twenty values within milliseconds; updates come a second apart.
+    /// </summary>
+    private const long RefreshIntervalMilliseconds = 500;
+
     private IntPtr _handle;
+    private long? _lastRefresh;
 
     public RyzenAdjSmuAccess()
     {
@@ -105,12 +112,30 @@ public sealed class RyzenAdjSmuAccess : ISmuAccess
     {
         value = float.NaN;
 
-        if (IsAvailable && refresh_table(_handle) == 0)
+        if (IsAvailable && RefreshIfStale())
         {
             value = read(_handle);
         }
 
         return !float.IsNaN(value);
+    }
+
+    private bool RefreshIfStale()
+    {
+        long now = Environment.TickCount64;
+
+        if (_lastRefresh is long last && now - last < RefreshIntervalMilliseconds)
+        {
+            return true;
+        }
+
+        if (refresh_table(_handle) != 0)
+        {
+            return false;
+        }
+
+        _lastRefresh = now;
+        return true;
     }
 
     public void Dispose()

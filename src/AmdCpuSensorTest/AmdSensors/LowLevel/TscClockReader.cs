@@ -17,15 +17,24 @@ public static unsafe class TscClockReader
 
     private static readonly Lazy<IntPtr> Rdtsc = new(CreateRdtsc);
 
+    /// <summary>
+    /// The counter runs at a fixed rate, so it is measured once, on the first call.
+    /// </summary>
+    private static readonly Lazy<double?> FrequencyMHz = new(MeasureFrequencyMHz);
+
     public static bool TryGetTscFrequencyMHz(out double frequencyMHz)
     {
-        frequencyMHz = 0;
+        frequencyMHz = FrequencyMHz.Value ?? 0;
+        return FrequencyMHz.Value.HasValue;
+    }
 
+    private static double? MeasureFrequencyMHz()
+    {
         IntPtr code = Rdtsc.Value;
 
         if (code == IntPtr.Zero)
         {
-            return false;
+            return null;
         }
 
         delegate* unmanaged<ulong> readTsc = (delegate* unmanaged<ulong>)code;
@@ -40,11 +49,10 @@ public static unsafe class TscClockReader
 
         if (seconds <= 0 || endTsc <= startTsc)
         {
-            return false;
+            return null;
         }
 
-        frequencyMHz = (endTsc - startTsc) / seconds / 1e6;
-        return true;
+        return (endTsc - startTsc) / seconds / 1e6;
     }
 
     private static IntPtr CreateRdtsc()
