@@ -98,8 +98,8 @@ public sealed class HardwareMonitorService : IDisposable
     }
 
     /// <summary>
-    /// Only VisitComputer and VisitHardware do work. Traverse dispatches to each hardware node, and
-    /// that node's Update refreshes its sensors.
+    /// Only VisitComputer and VisitHardware do work. Traverse dispatches to each top-level hardware
+    /// node; VisitHardware updates it and then its sub-hardware.
     /// </summary>
     private sealed class FullHardwareUpdateVisitor : IVisitor
     {
@@ -111,6 +111,10 @@ public sealed class HardwareMonitorService : IDisposable
         public void VisitHardware(IHardware hardware)
         {
             hardware.Update();
+            foreach (var sub in hardware.SubHardware)
+            {
+                VisitHardware(sub);
+            }
         }
 
         public void VisitSensor(ISensor sensor)

@@ -111,14 +111,7 @@ public class Computer : IComputer
     public void Traverse(IVisitor visitor)
     {
         foreach (var hardware in _hardware)
-            Visit(hardware, visitor);
-    }
-
-    private static void Visit(IHardware hardware, IVisitor visitor)
-    {
-        visitor.VisitHardware(hardware);
-        foreach (var sub in hardware.SubHardware)
-            Visit(sub, visitor);
+            visitor.VisitHardware(hardware);
     }
 
     /// <summary>

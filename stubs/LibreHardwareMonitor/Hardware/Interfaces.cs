@@ -32,7 +32,7 @@ public enum SensorType
 public interface IComputer
 {
     /// <summary>
-    /// Calls VisitHardware on every hardware node, sub-hardware included.
+    /// Calls VisitHardware on every top-level hardware node; sub-hardware is left to the visitor.
     /// </summary>
     void Traverse(IVisitor visitor);
 }

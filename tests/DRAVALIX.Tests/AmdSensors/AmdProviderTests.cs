@@ -68,6 +68,24 @@ public class AmdProviderTests
         Assert.Equal(CanPin ? nbV : null, Round(snapshot.SocVoltageV));
     }
 
+    [Fact]
+    public void K8_PublishesTheCurrentFidClockAndNullForAFailedRead()
+    {
+        // FIDVID_STATUS: CurrFID 0x0E (bits 5:0), MaxFID 0x12 (bits 21:16); (14 + 8) × 100 MHz.
+        using var standIns = new StandIns("msr 0xC0010042 0x0012000E");
+        using var k8 = new LegacyK8SensorProvider();
+        k8.Initialize(Cpu(0x0F, 0x6B));
+        var first = new AmdCpuSensorSnapshot();
+        k8.Update(first);
+        standIns.Write("registers.txt", "");
+        var second = new AmdCpuSensorSnapshot();
+        k8.Update(second);
+
+        Assert.True(k8.IsAvailable);
+        Assert.Equal(CanPin ? 2200f : null, first.CoreClocksMHz.Single());
+        Assert.Null(second.CoreClocksMHz.Single());
+    }
+
     [Theory]
     [InlineData(typeof(ZenAmdSensorProvider), 0x15, "AMD Family 15h is not supported by Zen provider.")]
     [InlineData(typeof(RyzenSmuProvider), 0x15, "AMD Family 15h is not supported by Ryzen SMU provider.")]

@@ -564,7 +564,7 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
 
                 double divisor = 1 << (int)cpuDid;
                 // Clock is 100 MHz times (FID + 16) over 2^DID, e.g. FID 0x0C, DID 1 gives 100 *
-                // 28 / 2 = 1400 MHz. The FID mask is 6 bits here, while GetCoreMultiplier uses 5.
+                // 28 / 2 = 1400 MHz.
                 double clock = 100.0 * (cpuFid + 0x10) / divisor;
 
                 float coreVid = DecodeFamily10Vid(cpuVid);
@@ -709,7 +709,7 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
                         (cofVidEax >> 6) & 0x7;
 
                     uint currentFid =
-                        cofVidEax & 0x1F;
+                        cofVidEax & 0x3F;
 
                     // Multiplier is half of (FID + 16) shifted down by DID, e.g. FID 10, DID 1
                     // gives 0.5 * 26 / 2 = 6.5.

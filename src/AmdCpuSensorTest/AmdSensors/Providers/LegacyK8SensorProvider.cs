@@ -230,6 +230,7 @@ public sealed class LegacyK8SensorProvider : IAmdSensorProvider
         {
             uint eax = 0;
             uint edx = 0;
+            bool read = false;
 
             // The MSR is read while pinned to the logical processor whose index equals coreIndex.
             // When logical and physical numbering differ, the value read may belong to a different
@@ -239,7 +240,7 @@ public sealed class LegacyK8SensorProvider : IAmdSensorProvider
                     coreIndex,
                     () =>
                     {
-                        _msrReader.TryRead(
+                        read = _msrReader.TryRead(
                             FIDVID_STATUS,
                             out eax,
                             out edx
@@ -247,7 +248,7 @@ public sealed class LegacyK8SensorProvider : IAmdSensorProvider
                     }
                 );
 
-            if (!ok)
+            if (!ok || !read)
             {
                 snapshot
                     .CoreClocksMHz[coreIndex] = null;
@@ -255,34 +256,17 @@ public sealed class LegacyK8SensorProvider : IAmdSensorProvider
                 continue;
             }
 
-            // Takes bits 16..21 of EAX. A zero value is treated as no reading.
-            int did =
-                (int)((eax >> 16) & 0x3F);
+            // Takes CurrFID, bits 0..5 of EAX. FID 0 is a valid 800 MHz.
+            int fid =
+                (int)(eax & 0x3F);
 
-            if (did <= 0)
-            {
-                snapshot
-                    .CoreClocksMHz[coreIndex] = null;
+            double multiplier =
+                0.5 * (fid + 8);
 
-                continue;
-            }
-
-            double frequencyGHz =
-                0.5 * (did + 8);
-
-            if (frequencyGHz <= 0)
-            {
-                snapshot
-                    .CoreClocksMHz[coreIndex] = null;
-
-                continue;
-            }
-
-            // The value is always stored as null, so the frequency computed above is never
-            // published.
+            // A 200 MHz reference clock times the multiplier.
             snapshot
                 .CoreClocksMHz[coreIndex] =
-                    null;
+                    (float)(200 * multiplier);
         }
     }
 
