@@ -51,8 +51,6 @@ public class AmdProviderTests
     [InlineData(0x15, 0x60, "smu 0xD8200CA4 0x4B030000", 26f, 0x50008000u, 1.15f, 1.05f)]
     // Family 12h: SVI1 VIDs, no range offset.
     [InlineData(0x12, 0x01, "misc 0xA4 0x32000000", 50f, 0x50004000u, 1.15f, 1.05f)]
-    // Family 10h reads COFVID through WinRing0, whose library is missing here.
-    [InlineData(0x10, 0x04, "misc 0xA4 0x32000000", 50f, 0x50004000u, null, null)]
     public void K10_DecodesTemperatureAndCofvid(
         int family, int model, string temperatureRegister, float temperature, uint cofvid, float? coreV, float? nbV)
     {
@@ -86,6 +84,92 @@ public class AmdProviderTests
         Assert.Null(second.CoreClocksMHz.Single());
     }
 
+    [Fact]
+    public void K10_Family10h_FindsTheMiscDeviceAndReadsCofvidThroughWinRing0()
+    {
+        // Device 18h function 3 answers on bus 1 only: PCI address 1 << 8 | 18h << 3 | 3 = 1C3h,
+        // keyed as address << 12 | register. F3xA4 gives 50 °C; COFVID FID 0, DID 0 gives 1600 MHz.
+        using var standIns = new StandIns();
+        standIns.WriteNative("WINRING0_STANDIN_REGISTERS", "pci 0x1C3000 0x12031022\npci 0x1C30A4 0x32000000\nmsr 0xC0010071 0x50004000");
+        using var k10 = new LegacyK10SensorProvider();
+        k10.Initialize(Cpu(0x10, 0x04));
+        var snapshot = new AmdCpuSensorSnapshot();
+        k10.Update(snapshot);
+
+        Assert.Equal((50f, 50f, 1600f), (snapshot.PackageTemperatureC, snapshot.TctlTemperatureC, snapshot.AverageCoreClockMHz));
+        Assert.Equal((1.15f, 1.05f), (Round(snapshot.CoreVoltageV), Round(snapshot.NorthbridgeVoltageV)));
+    }
+
+    [Fact]
+    public void Zen_RyzenAdjFillsWhatTheRegistersLeaveEmpty()
+    {
+        using var standIns = new StandIns("smn 0x59800 0x4B000000"); // Tctl 75 °C, ahead of RyzenAdj's 71.5
+        standIns.WriteNative("RYZENADJ_STANDIN_VALUES", """
+            tctl_temp_value 71.5
+            fclk 1800
+            socket_power 88.5
+            fast_value 90
+            fast_limit 120
+            vrm_current_value 60
+            vrm_current 80
+            core_clk 0 4650
+            core_power 0 7.25
+            core_temp 0 68
+            core_volt 0 1.25
+            """);
+        using var zen = new ZenAmdSensorProvider();
+        zen.Initialize(Cpu(0x19, 0x21, "AMD Ryzen 7 5800X"));
+        var snapshot = new AmdCpuSensorSnapshot();
+        zen.Update(snapshot);
+
+        Assert.Equal(
+            new float?[] { 75f, 1800f, 88.5f, 90f, 120f, 75f, 60f, 80f, 75f, null },
+            new[]
+            {
+                snapshot.TctlTemperatureC, snapshot.FclkMHz, snapshot.PackagePowerW, snapshot.PptPowerW, snapshot.PptLimitW,
+                snapshot.PptPercent, snapshot.TdcCurrentA, snapshot.TdcLimitA, snapshot.TdcPercent, snapshot.EdcCurrentA,
+            });
+        Assert.Equal((4650f, 7.25f, 68f, 1.25f), (snapshot.CoreClocksMHz[0], snapshot.CorePowersW[0], snapshot.CoreTemperaturesC[0], snapshot.CoreVidsV[0]));
+    }
+
+    [Fact]
+    public void RyzenSmu_AppliesAKnownPmTable_AndLeavesAnUnknownOneAlone()
+    {
+        // 0x380804: PPT, TDC, THM, EDC (limit, value) at 0-5 and 8-9, VDDCR powers 24-25, CPU
+        // voltage/current 41-42, SoC 45-46, core clocks from 249, effective clocks from 265 (GHz).
+        string table = string.Join('\n',
+            "0 142;1 71;2 80;3 60;4 100;5 75;8 140;9 70;24 55;25 12;41 1.25;42 40;45 1.125;46 10;249 4.5;250 4.75;265 4.25;266 3.75"
+                .Split(';').Select(element => "table " + element));
+        using var standIns = new StandIns();
+        standIns.WriteNative("RYZENADJ_STANDIN_VALUES", $"table_ver 0x380804\ntable_size 2212\n{table}");
+
+        AmdCpuSensorSnapshot Read()
+        {
+            using var smu = new RyzenSmuProvider();
+            smu.Initialize(Cpu(0x19, 0x21));
+            smu.AttachSmuAccess(new RyzenAdjSmuAccess());
+            var snapshot = new AmdCpuSensorSnapshot();
+            smu.Update(snapshot);
+            Assert.True(smu.IsAvailable);
+            return snapshot;
+        }
+
+        static float?[] Metrics(AmdCpuSensorSnapshot s) =>
+        [
+            s.PptPowerW, s.PptLimitW, s.PptPercent, s.TdcCurrentA, s.TdcLimitA, s.TdcPercent, s.ThermalLimitC, s.ThermalLimitPercent,
+            s.EdcCurrentA, s.EdcLimitA, s.EdcPercent, s.CpuTelemetryPowerW, s.SocTelemetryPowerW, s.CpuTelemetryVoltageV,
+            s.CpuTelemetryCurrentA, s.SocTelemetryVoltageV, s.SocTelemetryCurrentA, s.PeakClockMHz, s.AverageCoreClockMHz,
+            s.AverageEffectiveClockMHz,
+        ];
+
+        Assert.Equal(
+            new float?[] { 71, 142, 50, 60, 80, 75, 100, 75, 70, 140, 50, 55, 12, 1.25f, 40, 1.125f, 10, 4750, 4625, 4000 },
+            Metrics(Read()));
+
+        standIns.WriteNative("RYZENADJ_STANDIN_VALUES", $"table_ver 0x400005\ntable_size 2212\n{table}");
+        Assert.All(Metrics(Read()), Assert.Null);
+    }
+
     [Theory]
     [InlineData(typeof(ZenAmdSensorProvider), 0x15, "AMD Family 15h is not supported by Zen provider.")]
     [InlineData(typeof(RyzenSmuProvider), 0x15, "AMD Family 15h is not supported by Ryzen SMU provider.")]
@@ -109,7 +193,7 @@ public class AmdProviderTests
     }
 
     [Fact]
-    public void RyzenSmu_StaysUnavailableWithoutItsLibrary()
+    public void RyzenSmu_StaysUnavailableWithoutTheSmu()
     {
         using var smu = new RyzenSmuProvider();
         smu.Initialize(Cpu(0x19));

@@ -7,12 +7,13 @@ namespace DRAVALIX.Tests.AmdSensors;
 
 /// <summary>
 /// A temporary folder that is both the LibreHardwareMonitor stand-in's root and the home of the
-/// PawnIO register file; both variables are restored on Dispose.
+/// PawnIO register file and the native stand-ins' files; the variables are restored on Dispose.
 /// </summary>
 internal sealed class StandIns : IDisposable
 {
     private readonly string? _registers = Environment.GetEnvironmentVariable(PawnIoModule.RegistersVariable);
     private readonly string? _root = Environment.GetEnvironmentVariable(Computer.RootVariable);
+    private readonly List<string> _nativeVariables = new();
 
     public string Root { get; } = Directory.CreateTempSubdirectory("amd-standins").FullName;
 
@@ -41,8 +42,19 @@ internal sealed class StandIns : IDisposable
         File.WriteAllText(path, text);
     }
 
+    /// <summary>
+    /// Writes a file under Root and names it in a native stand-in's variable; unset on Dispose.
+    /// </summary>
+    public void WriteNative(string variable, string text)
+    {
+        Write(variable, text);
+        NativeEnvironment.Set(variable, Path.Join(Root, variable));
+        _nativeVariables.Add(variable);
+    }
+
     public void Dispose()
     {
+        _nativeVariables.ForEach(variable => NativeEnvironment.Set(variable, null));
         Environment.SetEnvironmentVariable(PawnIoModule.RegistersVariable, _registers);
         Environment.SetEnvironmentVariable(Computer.RootVariable, _root);
         Directory.Delete(Root, true);

@@ -13,6 +13,7 @@ public sealed class LegacyFallbackTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("PAWNIO_STANDIN_REGISTERS", _previous);
+        NativeEnvironment.Set("ADLX_STANDIN_HOTSPOT", null);
         File.Delete(_registers);
     }
 
@@ -33,6 +34,20 @@ public sealed class LegacyFallbackTests : IDisposable
         var snapshot = new SensorSnapshot();
 
         GpuSensors.Read(new FakeHardware("NVIDIA GeForce RTX 4070", HardwareType.GpuNvidia, new FakeSensor("GPU Core", SensorType.Temperature, 60)), snapshot);
+
+        Assert.Equal((60f, expected), (snapshot.GpuTemperature, snapshot.GpuHotspot));
+    }
+
+    [Theory]
+    [InlineData("88", 88f)]
+    [InlineData("250", null)]
+    [InlineData(null, null)]
+    public void AmdGpuWithoutAHotspotSensor_ReadsItThroughAdlx_WithinTheAcceptedWindow(string? hotspot, float? expected)
+    {
+        NativeEnvironment.Set("ADLX_STANDIN_HOTSPOT", hotspot);
+        var snapshot = new SensorSnapshot();
+
+        GpuSensors.Read(new FakeHardware("AMD Radeon RX 7800 XT", HardwareType.GpuAmd, new FakeSensor("GPU Core", SensorType.Temperature, 60)), snapshot);
 
         Assert.Equal((60f, expected), (snapshot.GpuTemperature, snapshot.GpuHotspot));
     }

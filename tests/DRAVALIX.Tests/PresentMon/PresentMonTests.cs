@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using DRAVALIX.PresentMon;
 using Xunit;
 
@@ -19,15 +18,7 @@ public sealed class PresentMonTests : IDisposable
         File.Delete(_framesFile);
     }
 
-    // The stand-in reads the C environment, which Environment.SetEnvironmentVariable leaves alone on Unix.
-    [DllImport("libc")]
-    private static extern int setenv(string name, string value, int overwrite);
-
-    [DllImport("libc")]
-    private static extern int unsetenv(string name);
-
-    private static void SetFrames(string? path) =>
-        _ = path is null ? unsetenv(FramesVariable) : setenv(FramesVariable, path, 1);
+    private static void SetFrames(string? path) => NativeEnvironment.Set(FramesVariable, path);
 
     private PresentMonSession Open(params double[] frameTimes)
     {

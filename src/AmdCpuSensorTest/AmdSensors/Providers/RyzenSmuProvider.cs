@@ -198,8 +198,10 @@ public sealed class RyzenSmuProvider : IAmdSensorProvider
         if (!ok)
             return null;
 
-        // Returns null even after a successful read, so ApplyMetrics is never reached from Update.
-        return null;
+        return _tableDescriptor.Layout?.Parse(
+            buffer,
+            bytesRead
+        );
     }
 
     private static void ApplyMetrics(
