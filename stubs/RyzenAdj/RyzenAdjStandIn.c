@@ -42,10 +42,15 @@ static double lookup(const RyzenAdj *ry, const char *name, long index)
     return NAN;
 }
 
-int refresh_table(RyzenAdj *ry)
+static FILE *open_values(void)
 {
     const char *path = getenv("RYZENADJ_STANDIN_VALUES");
-    FILE *f = path ? fopen(path, "r") : NULL;
+    return path ? fopen(path, "r") : NULL;
+}
+
+int refresh_table(RyzenAdj *ry)
+{
+    FILE *f = open_values();
     if (!f) return -1;
     free(ry->text);
     ry->text = calloc(1, 1);
@@ -67,17 +72,18 @@ int refresh_table(RyzenAdj *ry)
     ry->size = isnan(size) ? 0 : (size_t)size;
     free(ry->table);
     ry->table = calloc(ry->size / sizeof(float) + 1, sizeof(float));
-    for (size_t i = 0; i < ry->size / sizeof(float); i++) {
-        double value = lookup(ry, "table", (long)i);
-        if (!isnan(value)) ry->table[i] = (float)value;
+    for (const char *line = ry->text; *line; line = strchr(line, '\n') + 1) {
+        long index;
+        double value;
+        if (sscanf(line, "table %ld %lf", &index, &value) == 2 && index >= 0 && (size_t)index < ry->size / sizeof(float))
+            ry->table[index] = (float)value;
     }
     return 0;
 }
 
 RyzenAdj *init_ryzenadj(void)
 {
-    const char *path = getenv("RYZENADJ_STANDIN_VALUES");
-    FILE *f = path ? fopen(path, "r") : NULL;
+    FILE *f = open_values();
     if (!f) return NULL;
     fclose(f);
     return calloc(1, sizeof(RyzenAdj));
