@@ -1,6 +1,8 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -279,7 +281,15 @@ public partial class MainWindow : Window
 
         if (Settings.IsStatisticsEnabled)
         {
-            _statisticsService.AddSession(_game);
+            try
+            {
+                _statisticsService.AddSession(_game);
+            }
+            catch (Exception ex) when (ex is IOException or JsonException)
+            {
+                // A statistics file that can't be read is kept; this session isn't recorded.
+            }
+
             _statisticsViewModel.Load();
         }
 

@@ -36,6 +36,10 @@ internal static class MemorySensors
             var value = sensor.Value.Value;
             var name = Helpers.SensorName(sensor);
 
+            // The virtual memory sensors hold the same words and come after the physical ones.
+            if (name.Contains("virtual"))
+                continue;
+
             // No else here, so one sensor can be tested as data and as load.
             if (sensor.SensorType == SensorType.Data)
             {

@@ -58,12 +58,14 @@ public sealed class StatisticsService
     }
 
     /// <summary>
-    /// Read-modify-write of the whole file, so a corrupt file is replaced by a list holding only
-    /// the new session.
+    /// Read-modify-write of the whole file. A file that can't be read or parsed throws here and is
+    /// left as it is, so a failed read never overwrites the stored history.
     /// </summary>
     public void AddSession(GameSessionStatistics session)
     {
-        var sessions = Load();
+        var sessions = File.Exists(_filePath)
+            ? JsonSerializer.Deserialize<List<GameSessionStatistics>>(File.ReadAllText(_filePath), _jsonOptions) ?? []
+            : [];
         sessions.Add(session);
         Save(sessions);
     }

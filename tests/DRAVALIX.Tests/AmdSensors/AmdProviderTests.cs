@@ -51,6 +51,8 @@ public class AmdProviderTests
     [InlineData(0x15, 0x60, "smu 0xD8200CA4 0x4B030000", 26f, 0x50008000u, 1.15f, 1.05f)]
     // Family 12h: SVI1 VIDs, no range offset.
     [InlineData(0x12, 0x01, "misc 0xA4 0x32000000", 50f, 0x50004000u, 1.15f, 1.05f)]
+    // Family 10h without the WinRing0 driver reads the same through PawnIO.
+    [InlineData(0x10, 0x04, "misc 0xA4 0x32000000", 50f, 0x50004000u, 1.15f, 1.05f)]
     public void K10_DecodesTemperatureAndCofvid(
         int family, int model, string temperatureRegister, float temperature, uint cofvid, float? coreV, float? nbV)
     {

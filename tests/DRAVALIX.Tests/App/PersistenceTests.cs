@@ -38,18 +38,21 @@ public class PersistenceTests
     }
 
     [Fact]
-    public void StatisticsService_AddsDeletesOneAndDeletesAll_AndReplacesACorruptFile()
+    public void StatisticsService_AddsDeletesOneAndDeletesAll_AndKeepsAnUnreadableFile()
     {
         using var folder = new DataFolder();
         var service = new StatisticsService();
         Assert.Empty(service.Load());
 
-        File.WriteAllText(folder.AppFile("statistics.json"), "[{ broken");
-        Assert.Empty(service.Load());
-
         var start = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         var first = new GameSessionStatistics { GameName = "game", ProcessId = 1, StartedAt = start, EndedAt = start.AddMinutes(5) };
         var second = new GameSessionStatistics { GameName = "game", ProcessId = 2, StartedAt = start, EndedAt = start.AddMinutes(5) };
+        File.WriteAllText(folder.AppFile("statistics.json"), "[{ broken");
+        Assert.Empty(service.Load());
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => service.AddSession(first));
+        Assert.Equal("[{ broken", File.ReadAllText(folder.AppFile("statistics.json")));
+
+        service.DeleteAllSessions();
         service.AddSession(first);
         service.AddSession(second);
         Assert.Equal(2, service.Load().Count);

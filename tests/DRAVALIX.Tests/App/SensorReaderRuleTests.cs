@@ -78,6 +78,17 @@ public class SensorReaderRuleTests
     }
 
     [Fact]
+    public void Memory_ReadsThePhysicalSensors_NotTheVirtualOnesAfterThem()
+    {
+        var snapshot = new SensorSnapshot();
+        ISensor[] sensors = [.. Of(SensorType.Data, "Memory Used=12;Memory Available=4;Virtual Memory Used=20;Virtual Memory Available=9"), .. Of(SensorType.Load, "Memory=75;Virtual Memory=66")];
+
+        MemorySensors.Read(new FakeHardware("Generic Memory", HardwareType.Memory, sensors), snapshot);
+
+        Assert.Equal((12f, 4f, 16f, 75f), (snapshot.RamUsed, snapshot.RamAvailable, snapshot.RamTotal, snapshot.RamLoad));
+    }
+
+    [Fact]
     public void FansAndPump_ExactNamesWin_StoppedFansAreReplaced_AndTemperaturesFollowTheirChain()
     {
         var snapshot = new SensorSnapshot();

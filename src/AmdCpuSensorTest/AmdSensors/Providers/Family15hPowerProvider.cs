@@ -27,9 +27,10 @@ public sealed class Family15hPowerProvider : IAmdSensorProvider
 
     public void Initialize(AmdCpuInfo cpuInfo)
     {
-        // Resets all state first, so a repeated Initialize never keeps availability or readings
-        // from an earlier call.
+        // Resets all state and releases the MSR backend first, so a repeated Initialize never keeps
+        // availability, readings or an open handle from an earlier call.
         _errors.Clear();
+        Dispose();
         IsAvailable = false;
         _cpuInfo = null;
         _topology = null;

@@ -30,12 +30,13 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
         public IReadOnlyList<string> Errors => _errors;
 
         /// <summary>
-        /// Resets all per-run state first, so a failed re-initialization leaves IsAvailable false
-        /// and Update does nothing.
+        /// Releases what an earlier call opened and resets all per-run state first, so a failed
+        /// re-initialization leaves IsAvailable false and Update does nothing.
         /// </summary>
         public void Initialize(AmdCpuInfo cpuInfo)
         {
             _errors.Clear();
+            Dispose();
             _cpuInfo = null;
             _pawnModule = null;
             _tscMultiplier = null;
@@ -60,7 +61,8 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
             {
                 _cpuInfo = cpuInfo;
                 // The PawnIO module is created for every family. Family 10h uses it for
-                // temperature when the WinRing0 path finds no value.
+                // temperature when the WinRing0 path finds no value, and for clocks and voltages
+                // when the WinRing0 driver is not available.
                 _pawnModule = new AmdFamily10();
 
                 // Family 10h uses WinRing0 for PCI and MSR access.
@@ -115,9 +117,9 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
                     $"[K10-DIAG] SVI2={_isSvi2}, " +
                     $"SMU temperature path={_hasSmuTemperatureRegister}");
 
-                // Family 10h computes its clocks directly from FID and DID in 100 MHz units, so it
-                // needs no TSC multiplier.
-                if (cpuInfo.Family != 0x10)
+                // Family 10h with WinRing0 computes its clocks directly from FID and DID in 100 MHz
+                // units, so it needs no TSC multiplier.
+                if (cpuInfo.Family != 0x10 || _pciReader == null)
                 {
                     TryInitializeTscMultiplier();
                 }
@@ -246,8 +248,8 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
             if (_cpuInfo == null || _pawnModule == null)
                 return;
 
-            // Family 10h uses WinRing0
-            if (_cpuInfo.Family == 0x10 && _pciAccess != null)
+            // Family 10h uses WinRing0 when its driver is available
+            if (_cpuInfo.Family == 0x10 && _pciReader != null)
             {
                 UpdateFamily10WinRing0(snapshot);
                 return;
@@ -347,7 +349,7 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
                     $"[K10-DIAG]   COFVID EDX=0x{edx:X8}");
 
                 uint cpuFid =
-                    eax & 0x1F;
+                    eax & 0x3F;
 
                 uint cpuDid =
                     (eax >> 6) & 0x7;

@@ -27,12 +27,14 @@ public sealed class LegacyK8SensorProvider : IAmdSensorProvider
     public IReadOnlyList<string> Errors => _errors;
 
     /// <summary>
-    /// Clears errors and availability first, so a failed re-initialization leaves the provider
-    /// unavailable. Non-AMD and non-0Fh processors stop here with one error and nothing opened.
+    /// Clears errors and availability and releases what an earlier call opened first, so a failed
+    /// re-initialization leaves the provider unavailable. Non-AMD and non-0Fh processors stop here
+    /// with one error and nothing opened.
     /// </summary>
     public void Initialize(AmdCpuInfo cpuInfo)
     {
         _errors.Clear();
+        Dispose();
         IsAvailable = false;
 
         _cpuInfo = null;

@@ -27,6 +27,8 @@ public sealed class LibreAmdSensorProvider : IAmdSensorProvider
     public void Initialize(AmdCpuInfo cpuInfo)
     {
         _errors.Clear();
+        // Closes the computer an earlier call opened before a new one is made.
+        Dispose();
         // Readings are cleared here and at the start of each Update, so they only ever reflect the
         // most recent pass.
         _readings.Clear();

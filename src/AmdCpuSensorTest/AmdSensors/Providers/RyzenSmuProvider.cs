@@ -23,6 +23,8 @@ public sealed class RyzenSmuProvider : IAmdSensorProvider
     public void Initialize(AmdCpuInfo cpuInfo)
     {
         _errors.Clear();
+        // Releases the SMU backend an earlier call was given before it is dropped.
+        Dispose();
         IsAvailable = false;
 
         _cpuInfo = null;

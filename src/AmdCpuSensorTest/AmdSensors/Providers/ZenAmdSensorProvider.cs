@@ -43,9 +43,10 @@ public sealed class ZenAmdSensorProvider : IAmdSensorProvider
 
     public void Initialize(AmdCpuInfo cpuInfo)
     {
-        // Everything is reset first, so a failed or repeated Initialize never keeps state from an
-        // earlier processor.
+        // Everything is reset and released first, so a failed or repeated Initialize never keeps
+        // state or an open handle from an earlier processor.
         _errors.Clear();
+        Dispose();
         _ryzenAdj = null;
         IsAvailable = false;
         _cpuInfo = null;
@@ -1421,9 +1422,18 @@ public sealed class ZenAmdSensorProvider : IAmdSensorProvider
         {
         }
 
+        try
+        {
+            _ryzenAdj?.Dispose();
+        }
+        catch
+        {
+        }
+
         _msrAccess = null;
         _msrReader = null;
         _smnAccess = null;
+        _ryzenAdj = null;
         _zenClockReader = null;
         _cpuInfo = null;
         _topology = null;
