@@ -31,11 +31,6 @@ public sealed class Family15hPowerProvider : IAmdSensorProvider
         // availability, readings or an open handle from an earlier call.
         _errors.Clear();
         Dispose();
-        IsAvailable = false;
-        _cpuInfo = null;
-        _topology = null;
-        _msrReader = null;
-        _msrAccess = null;
         _powerSampleRatio = 0;
         _maxAccumulator = 0;
         _accumulatedPowerSupported = false;

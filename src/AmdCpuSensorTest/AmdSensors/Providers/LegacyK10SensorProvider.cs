@@ -37,10 +37,7 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
         {
             _errors.Clear();
             Dispose();
-            _cpuInfo = null;
-            _pawnModule = null;
             _tscMultiplier = null;
-            IsAvailable = false;
 
             if (!cpuInfo.IsAmd)
             {

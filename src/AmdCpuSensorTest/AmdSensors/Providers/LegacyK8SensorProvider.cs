@@ -35,9 +35,6 @@ public sealed class LegacyK8SensorProvider : IAmdSensorProvider
     {
         _errors.Clear();
         Dispose();
-        IsAvailable = false;
-
-        _cpuInfo = null;
         _hasDigitalThermalSensor = false;
 
         if (!cpuInfo.IsAmd)

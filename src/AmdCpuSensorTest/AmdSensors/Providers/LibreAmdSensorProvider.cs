@@ -32,9 +32,6 @@ public sealed class LibreAmdSensorProvider : IAmdSensorProvider
         // Readings are cleared here and at the start of each Update, so they only ever reflect the
         // most recent pass.
         _readings.Clear();
-        IsAvailable = false;
-
-        _amdCpu = null;
 
         if (!cpuInfo.IsAmd)
         {

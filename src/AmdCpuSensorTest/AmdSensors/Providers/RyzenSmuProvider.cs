@@ -25,11 +25,6 @@ public sealed class RyzenSmuProvider : IAmdSensorProvider
         _errors.Clear();
         // Releases the SMU backend an earlier call was given before it is dropped.
         Dispose();
-        IsAvailable = false;
-
-        _cpuInfo = null;
-        _smuAccess = null;
-        _tableDescriptor = null;
 
         if (!cpuInfo.IsAmd)
         {

@@ -47,14 +47,6 @@ public sealed class ZenAmdSensorProvider : IAmdSensorProvider
         // state or an open handle from an earlier processor.
         _errors.Clear();
         Dispose();
-        _ryzenAdj = null;
-        IsAvailable = false;
-        _cpuInfo = null;
-        _topology = null;
-        _msrReader = null;
-        _msrAccess = null;
-        _smnAccess = null;
-        _zenClockReader = null;
         _energyUnitJ = 0;
         _previousPackageEnergy = 0;
         _previousPackageTimestamp = 0;
